@@ -124,7 +124,7 @@ public partial class LoginPage : ContentPage
     }
 
     /// <summary>
-    /// Aborts only the "GlowPulse" key, so a glow started as "PremiumFlare" is not stopped here.
+    /// Aborts the "GlowPulse" and "PremiumFlare" keys of the glows hooked here.
     /// Opacity 0 hides the glow once it is gone.
     /// </summary>
     private void OnGlowUnloaded(object? sender, EventArgs e)
@@ -132,6 +132,7 @@ public partial class LoginPage : ContentPage
         if (sender is VisualElement visualElement)
         {
             visualElement.AbortAnimation("GlowPulse");
+            visualElement.AbortAnimation("PremiumFlare");
             visualElement.Opacity = 0;
             visualElement.Scale = 1;
         }
@@ -162,14 +163,16 @@ public partial class LoginPage : ContentPage
     }
 
     /// <summary>
-    /// Only "LightningFlash" is aborted. The element is left fully visible at normal scale rather
-    /// than hidden like a glow.
+    /// Aborts the "LightningFlash", "StandardLightning" and "PremiumFlame" keys. The element is left
+    /// fully visible at normal scale rather than hidden like a glow.
     /// </summary>
     private void OnLightningUnloaded(object? sender, EventArgs e)
     {
         if (sender is VisualElement visualElement)
         {
             visualElement.AbortAnimation("LightningFlash");
+            visualElement.AbortAnimation("StandardLightning");
+            visualElement.AbortAnimation("PremiumFlame");
             visualElement.Opacity = 1;
             visualElement.Scale = 1;
         }

@@ -8,6 +8,7 @@ namespace DorvaRa.Services;
 public sealed class ApiService
 {
     private readonly HttpClient _httpClient;
+    private readonly string _panelUrl = Environment.GetEnvironmentVariable("DORVARA_PANEL_URL") ?? "https://panel.example";
 
     public ApiService()
     {
@@ -19,7 +20,7 @@ public sealed class ApiService
 
     public async Task<ClientResponse?> GetClientAsync(string login, string authKey, CancellationToken cancellationToken = default)
     {
-        var url = BuildUrl("https://panel.example/user/admin/clients.php", new Dictionary<string, string>
+        var url = BuildUrl($"{_panelUrl}/user/admin/clients.php", new Dictionary<string, string>
         {
             ["login"] = login,
             ["authkey"] = authKey
@@ -32,7 +33,7 @@ public sealed class ApiService
 
     public async Task<ClientResponse?> GetClientWithPasswordAsync(string login, string password, CancellationToken cancellationToken = default)
     {
-        var url = BuildUrl("https://panel.example/user/admin/clients.php", new Dictionary<string, string>
+        var url = BuildUrl($"{_panelUrl}/user/admin/clients.php", new Dictionary<string, string>
         {
             ["login"] = login,
             ["pass"] = password

@@ -526,28 +526,4 @@ public sealed class LoginViewModel : BaseViewModel
 
         return $"{online}/{max}";
     }
-
-    private static string ToUserMessage(Exception ex)
-    {
-        if (ex is HttpRequestException)
-        {
-            return "Нет соединения с сервером.";
-        }
-
-        if (ex is TaskCanceledException)
-        {
-            return "Время ожидания истекло.";
-        }
-
-        var message = ex.Message ?? string.Empty;
-        if (message.Contains("Socket closed", StringComparison.OrdinalIgnoreCase)
-            || message.Contains("ConnectFailure", StringComparison.OrdinalIgnoreCase)
-            || message.Contains("Connection failure", StringComparison.OrdinalIgnoreCase)
-            || message.Contains("Connectio failure", StringComparison.OrdinalIgnoreCase))
-        {
-            return "Нет соединения с сервером.";
-        }
-
-        return string.IsNullOrWhiteSpace(message) ? "Произошла ошибка." : message;
-    }
 }
