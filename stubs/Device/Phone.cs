@@ -55,8 +55,10 @@ public sealed class Phone : IKeyedServiceProvider
     public Task RunAsync(Func<Task> action)
     {
         var started = new TaskCompletionSource<Task>();
-        _dispatcher.Dispatch(() => started.SetResult(action()));
+        _dispatcher.Dispatch(() => started.SetResult(Run()));
         return started.Task.Unwrap();
+
+        async Task Run() => await action();
     }
 
     public async Task WhenIdleAsync()
@@ -104,11 +106,14 @@ public sealed class Phone : IKeyedServiceProvider
             card.Handler?.DisconnectHandler();
         }
 
-        foreach (var item in items.Where(item => list.LogicalChildren.All(card => card.BindingContext != item)))
+        for (var index = 0; index < items.Count; index++)
         {
-            var card = (Element)list.ItemTemplate.CreateContent();
-            card.BindingContext = item;
-            list.AddLogicalChild(card);
+            if (list.LogicalChildren.All(card => card.BindingContext != items[index]))
+            {
+                var card = (Element)list.ItemTemplate.CreateContent();
+                card.BindingContext = items[index];
+                list.InsertLogicalChild(index, card);
+            }
         }
     }
 
