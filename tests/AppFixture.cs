@@ -1,4 +1,6 @@
+using System.Collections.Specialized;
 using System.Net;
+using System.Windows.Input;
 using DorvaRa.Device;
 using DorvaRa.Panel;
 
@@ -20,15 +22,41 @@ public sealed class AppFixture : IDisposable
 
     public Phone Phone { get; }
 
+    public T Get<T>() where T : notnull => (T)App.Services.GetService(typeof(T))!;
+
+    public async Task ExecuteAsync(ICommand command, object? parameter = null)
+    {
+        await Phone.RunAsync(() =>
+        {
+            command.Execute(parameter);
+            return Task.CompletedTask;
+        });
+        await Phone.WhenIdleAsync();
+    }
+
+    /// <summary>Builds a view model of type T on an ApiService whose panel is at panelUrl.</summary>
+    public T WithPanel<T>(string panelUrl, Func<Services.ApiService, T> create)
+    {
+        Environment.SetEnvironmentVariable("DORVARA_PANEL_URL", panelUrl);
+        try
+        {
+            return create(new Services.ApiService());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DORVARA_PANEL_URL", "http://127.0.0.1");
+        }
+    }
+
     public void Dispose() => _panel.Dispose();
 }
 
-/// <summary>Answers every request on one loopback address and port with the body its login maps to.</summary>
+/// <summary>Answers every request on one loopback prefix with the body made from its query.</summary>
 public sealed class CannedServer : IDisposable
 {
     private readonly HttpListener _listener = new();
 
-    public CannedServer(string prefix, Func<string?, string> body)
+    public CannedServer(string prefix, Func<NameValueCollection, string> body)
     {
         _listener.Prefixes.Add(prefix);
         _listener.Start();
@@ -37,8 +65,7 @@ public sealed class CannedServer : IDisposable
             while (_listener.IsListening)
             {
                 var context = await _listener.GetContextAsync();
-                var query = context.Request.QueryString;
-                context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body(query["login"] ?? query["user"])));
+                context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body(context.Request.QueryString)));
                 context.Response.Close();
             }
         });
