@@ -50,6 +50,7 @@ public sealed class AccountsTests(AppFixture app)
         });
         Assert.Equal(Mini.Login, Assert.Single(_accounts.Accounts).Login);
         Assert.Equal(Mini.AuthKey, Assert.Single(StoredAccounts()).AuthKey);
+        Assert.False(Preferences.ContainsKey("authkey") || Preferences.ContainsKey("accounts"));
     }
 
     [Fact]
@@ -70,6 +71,7 @@ public sealed class AccountsTests(AppFixture app)
         Assert.Null(await AddAsync(_accounts, Mini.Login, "mini-pass"));
         var saved = Assert.Single(StoredAccounts());
         Assert.Equal((Mini.AuthKey, "mini-pass"), (saved.AuthKey, saved.Password));
+        Assert.False(Preferences.ContainsKey("accounts"));
         Assert.Single(_accounts.Accounts);
     }
 
@@ -110,7 +112,7 @@ public sealed class AccountsTests(AppFixture app)
         await ShowAccountsAsync(new AccountProfile { Login = Standart.Login, AuthKey = "std-key-21c9" });
         await app.ExecuteAsync(_accounts.SelectAccountCommand, _accounts.Accounts[0]);
         Assert.Equal("//main", app.Phone.Shell.CurrentState.Location.OriginalString);
-        Assert.Equal((Standart.Login, "std-key-21c9", "standart"), (Preferences.Get("login", ""), Preferences.Get("authkey", ""), Preferences.Get("tariff_type", "")));
+        Assert.Equal((Standart.Login, "std-key-21c9", "standart"), (Preferences.Get("login", ""), Secure("authkey"), Preferences.Get("tariff_type", "")));
         Assert.Equal(Resource("PixelTariffStandard"), Shell.GetForegroundColor(app.Phone.Shell));
     }
 
@@ -119,7 +121,7 @@ public sealed class AccountsTests(AppFixture app)
     {
         await ShowAccountsAsync(Mini, Standart);
         Preferences.Set("login", Mini.Login);
-        Preferences.Set("authkey", Mini.AuthKey);
+        await SecureStorage.Default.SetAsync("authkey", Mini.AuthKey);
         var asked = new List<string>();
         var answer = false;
         app.Phone.Alert = arguments =>
@@ -141,7 +143,7 @@ public sealed class AccountsTests(AppFixture app)
 
         Assert.Equal(["Удалить аккаунт", "Удалить аккаунт"], asked);
         Assert.Equal(Standart.Login, Assert.Single(StoredAccounts()).Login);
-        Assert.False(Preferences.ContainsKey("login") || Preferences.ContainsKey("authkey"));
+        Assert.False(Preferences.ContainsKey("login") || Secure("authkey") is not null);
     }
 
     [Fact]
@@ -182,15 +184,18 @@ public sealed class AccountsTests(AppFixture app)
 
     private static Color Resource(string key) => (Color)Application.Current!.Resources[key];
 
+    private static string? Secure(string key) => SecureStorage.Default.GetAsync(key).GetAwaiter().GetResult();
+
     private static List<AccountProfile> StoredAccounts() =>
-        JsonSerializer.Deserialize<List<AccountProfile>>(Preferences.Get("accounts", "[]"))!;
+        JsonSerializer.Deserialize<List<AccountProfile>>(Secure("accounts") ?? "[]")!;
 
     private async Task ShowAccountsAsync(params AccountProfile[] accounts)
     {
         await app.Phone.RunAsync(async () =>
         {
             Preferences.Clear();
-            Preferences.Set("accounts", JsonSerializer.Serialize(accounts));
+            SecureStorage.Default.RemoveAll();
+            await SecureStorage.Default.SetAsync("accounts", JsonSerializer.Serialize(accounts));
             await app.Phone.Shell.GoToAsync("//login");
         });
         await app.Phone.WhenIdleAsync();

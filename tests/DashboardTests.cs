@@ -12,12 +12,11 @@ public sealed class DashboardTests(AppFixture app)
     [Fact]
     public async Task FirstAppearingLoadsAccountServerAndRemainingTime()
     {
-        await app.Phone.RunAsync(() =>
+        await app.Phone.RunAsync(async () =>
         {
             Preferences.Set("login", "mini@host.dw");
-            Preferences.Set("authkey", "mini-key-7f3a");
+            await SecureStorage.Default.SetAsync("authkey", "mini-key-7f3a");
             ((IPageController)new DashboardPage()).SendAppearing();
-            return Task.CompletedTask;
         });
         await app.Phone.WhenIdleAsync();
 
@@ -109,11 +108,11 @@ public sealed class DashboardTests(AppFixture app)
 
     private async Task LoadAsync(string login, string authKey)
     {
-        await app.Phone.RunAsync(() =>
+        await app.Phone.RunAsync(async () =>
         {
             Preferences.Set("login", login);
-            Preferences.Set("authkey", authKey);
-            return _dashboard.LoadAsync(false, false);
+            await SecureStorage.Default.SetAsync("authkey", authKey);
+            await _dashboard.LoadAsync(false, false);
         });
     }
 

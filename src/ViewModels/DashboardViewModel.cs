@@ -133,7 +133,7 @@ public sealed class DashboardViewModel : BaseViewModel
         }
 
         var login = Preferences.Get("login", string.Empty);
-        _authKey = Preferences.Get("authkey", string.Empty);
+        _authKey = await SecureStorage.Default.GetAsync("authkey") ?? string.Empty;
         var response = await _apiService.GetClientAsync(login, _authKey);
         var server = response?.Data?.Server;
         var serverStatus = response?.Data?.ServerStatus;

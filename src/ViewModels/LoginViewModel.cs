@@ -97,7 +97,7 @@ public sealed class LoginViewModel : BaseViewModel
         try
         {
             Accounts.Clear();
-            var storedAccounts = LoadAccountsFromStorage();
+            var storedAccounts = await LoadAccountsFromStorageAsync();
             foreach (var profile in storedAccounts)
             {
                 Accounts.Add(new AccountItem
@@ -112,7 +112,7 @@ public sealed class LoginViewModel : BaseViewModel
 
             if (Accounts.Count == 0)
             {
-                TryMigrateLegacyAccount();
+                await TryMigrateLegacyAccountAsync();
             }
 
             await RefreshAccountStatusesAsync();
@@ -237,7 +237,7 @@ public sealed class LoginViewModel : BaseViewModel
                 Accounts.Insert(0, account);
                 await UpdateAccountStatusAsync(account, response);
             }
-            SaveAccountsToStorage();
+            await SaveAccountsToStorageAsync();
 
             NewLogin = string.Empty;
             NewCredential = string.Empty;
@@ -262,7 +262,7 @@ public sealed class LoginViewModel : BaseViewModel
         }
 
         Preferences.Set("login", account.Login);
-        Preferences.Set("authkey", account.AuthKey);
+        await SecureStorage.Default.SetAsync("authkey", account.AuthKey);
         Preferences.Set(TariffTypeKey, account.TariffType ?? string.Empty);
         if (Shell.Current is AppShell shell)
         {
@@ -287,8 +287,8 @@ public sealed class LoginViewModel : BaseViewModel
 
         ErrorMessage = null;
         Accounts.Remove(account);
-        SaveAccountsToStorage();
-        ClearLegacyAccountIfMatches(account);
+        await SaveAccountsToStorageAsync();
+        await ClearLegacyAccountIfMatchesAsync(account);
         UpdateCommandState();
         await Task.CompletedTask;
     }
@@ -373,9 +373,11 @@ public sealed class LoginViewModel : BaseViewModel
         };
     }
 
-    private IReadOnlyList<AccountProfile> LoadAccountsFromStorage()
+    private async Task<IReadOnlyList<AccountProfile>> LoadAccountsFromStorageAsync()
     {
-        var json = Preferences.Get(AccountsKey, string.Empty);
+        await MoveToSecureStorageAsync(AccountsKey);
+        await MoveToSecureStorageAsync("authkey");
+        var json = await SecureStorage.Default.GetAsync(AccountsKey);
         if (string.IsNullOrWhiteSpace(json))
         {
             return Array.Empty<AccountProfile>();
@@ -391,7 +393,7 @@ public sealed class LoginViewModel : BaseViewModel
         }
     }
 
-    private void SaveAccountsToStorage()
+    private async Task SaveAccountsToStorageAsync()
     {
         var profiles = Accounts.Select(item => new AccountProfile
         {
@@ -400,26 +402,35 @@ public sealed class LoginViewModel : BaseViewModel
             Password = item.Password
         }).ToList();
         var json = JsonSerializer.Serialize(profiles);
-        Preferences.Set(AccountsKey, json);
+        await SecureStorage.Default.SetAsync(AccountsKey, json);
     }
 
-    private void ClearLegacyAccountIfMatches(AccountItem account)
+    private static async Task MoveToSecureStorageAsync(string key)
+    {
+        if (Preferences.ContainsKey(key))
+        {
+            await SecureStorage.Default.SetAsync(key, Preferences.Get(key, string.Empty));
+            Preferences.Remove(key);
+        }
+    }
+
+    private async Task ClearLegacyAccountIfMatchesAsync(AccountItem account)
     {
         var storedLogin = Preferences.Get("login", string.Empty);
-        var storedKey = Preferences.Get("authkey", string.Empty);
+        var storedKey = await SecureStorage.Default.GetAsync("authkey") ?? string.Empty;
         if (string.Equals(storedLogin, account.Login, StringComparison.OrdinalIgnoreCase)
             && string.Equals(storedKey, account.AuthKey, StringComparison.Ordinal))
         {
             Preferences.Remove("login");
-            Preferences.Remove("authkey");
+            SecureStorage.Default.Remove("authkey");
             Preferences.Remove(TariffTypeKey);
         }
     }
 
-    private void TryMigrateLegacyAccount()
+    private async Task TryMigrateLegacyAccountAsync()
     {
         var login = Preferences.Get("login", string.Empty);
-        var authKey = Preferences.Get("authkey", string.Empty);
+        var authKey = await SecureStorage.Default.GetAsync("authkey") ?? string.Empty;
         if (string.IsNullOrWhiteSpace(login) || string.IsNullOrWhiteSpace(authKey))
         {
             return;
@@ -430,7 +441,7 @@ public sealed class LoginViewModel : BaseViewModel
             Login = login,
             AuthKey = authKey
         });
-        SaveAccountsToStorage();
+        await SaveAccountsToStorageAsync();
     }
 
     private void OnAccountsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)

@@ -1,4 +1,5 @@
-// Stand-in for the phone: the UI thread, Preferences, handlers and alerts that a platform gives a MAUI app.
+// Stand-in for the phone: the UI thread, Preferences, SecureStorage (a plain file in place of the keystore),
+// handlers and alerts that a platform gives a MAUI app.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;
@@ -30,6 +31,8 @@ public sealed class Phone : IKeyedServiceProvider
         DispatcherProvider.SetCurrent(phone._dispatcher);
         typeof(Preferences).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [new FilePreferences(preferencesPath)]);
+        typeof(SecureStorage).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [new FilePreferences(Path.ChangeExtension(preferencesPath, ".secure.json"))]);
         await phone.RunAsync(() =>
         {
             var mauiApp = MauiProgram.CreateMauiApp();
@@ -248,7 +251,7 @@ public sealed class Phone : IKeyedServiceProvider
         }
     }
 
-    private sealed class FilePreferences(string path) : IPreferences
+    private sealed class FilePreferences(string path) : IPreferences, ISecureStorage
     {
         private readonly Dictionary<string, string> _values = File.Exists(path)
             ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? []
@@ -276,6 +279,23 @@ public sealed class Phone : IKeyedServiceProvider
 
         public T Get<T>(string key, T defaultValue, string? sharedName) =>
             _values.TryGetValue(key, out var value) ? (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+
+        public Task<string?> GetAsync(string key) => Task.FromResult(_values.GetValueOrDefault(key));
+
+        public Task SetAsync(string key, string value)
+        {
+            Set(key, value, null);
+            return Task.CompletedTask;
+        }
+
+        public bool Remove(string key)
+        {
+            var removed = _values.Remove(key);
+            Save();
+            return removed;
+        }
+
+        public void RemoveAll() => Clear(null);
 
         private void Save() => File.WriteAllText(path, JsonSerializer.Serialize(_values));
     }
