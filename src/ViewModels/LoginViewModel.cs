@@ -290,7 +290,6 @@ public sealed class LoginViewModel : BaseViewModel
         await SaveAccountsToStorageAsync();
         await ClearLegacyAccountIfMatchesAsync(account);
         UpdateCommandState();
-        await Task.CompletedTask;
     }
 
     private async Task RefreshAccountStatusesAsync()
