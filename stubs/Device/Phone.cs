@@ -259,11 +259,7 @@ public sealed class Phone : IKeyedServiceProvider
 
         public bool ContainsKey(string key, string? sharedName) => _values.ContainsKey(key);
 
-        public void Remove(string key, string? sharedName)
-        {
-            _values.Remove(key);
-            Save();
-        }
+        public void Remove(string key, string? sharedName) => Remove(key);
 
         public void Clear(string? sharedName)
         {
